@@ -214,9 +214,9 @@ namespace SOLTATOR.CommonControl
 				// typed as a folder; any IO failure is ignored and the old values are kept.
 				if(filePathWithArchiveFunction.Path[filePathWithArchiveFunction.Path.Length-1]!='\\' && filePathWithArchiveFunction.TTFACCFileType!=TTFACCFileType.Folder)
 				{
-					FileInfo fileInfo=new FileInfo(filePathWithArchiveFunction.Path);
 					try
 					{
+						FileInfo fileInfo=new FileInfo(filePathWithArchiveFunction.Path);
 						// FileSize is set only when the file exists, but WriteTime is always
 						// assigned from FileInfo.
 						if(File.Exists(filePathWithArchiveFunction.Path))

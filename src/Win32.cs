@@ -14,7 +14,7 @@ namespace SOLTATOR.Win32
         public static extern IntPtr SHGetFileInfo(IntPtr pidl, uint dwFileAttributes, ref SHFILEINFO psfi, int cbFileInfo, ShellFileInfoFlags uFlags);
         [DllImport("shell32.dll")]
         public static extern int SHGetSpecialFolderLocation(IntPtr hwndOwner, ShellSpecialFolder nFolder, ref IntPtr ppidl);
-        [DllImport("shell32.dll", CharSet = CharSet.Auto)]
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         public static extern int SHFileOperation(ref SHFILEOPSTRUCT lpFileOp);
 
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
@@ -98,7 +98,7 @@ namespace SOLTATOR.Win32
         FO_RENAME = 4
     }
 
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     public struct SHFILEOPSTRUCT
     {
         public IntPtr hwnd;

@@ -79,30 +79,66 @@ int SHGetSpecialFolderLocation(void *owner, int csidl, unsigned short **pidl)
 typedef struct {
     void *hwnd;
     unsigned wFunc;
-    const char *pFrom;
-    const char *pTo;
+    const uint16_t *pFrom;
+    const uint16_t *pTo;
     unsigned short fFlags;
     int fAnyOperationsAborted;
     void *hNameMappings;
-    const char *lpszProgressTitle;
+    const uint16_t *lpszProgressTitle;
 } SHFILEOPSTRUCT;
 
-/* Moves (mv) or copies (cp -R) each file or folder of the double-null-ended pFrom into pTo. */
+/* The UTF-16 path as UTF-8, with '/' for '\'. */
+static char *unix_path_utf16(const uint16_t *text)
+{
+    size_t length = 0;
+    char *path, *at;
+    while (text[length])
+        length++;
+    path = at = malloc(3 * length + 1);
+    for (; *text; text++) {
+        unsigned c = *text == '\\' ? '/' : *text;
+        if (c >= 0xD800 && c < 0xDC00 && text[1] >= 0xDC00 && text[1] < 0xE000)
+            c = 0x10000 + ((c - 0xD800) << 10) + (*++text - 0xDC00);
+        if (c < 0x80) {
+            *at++ = c;
+        } else if (c < 0x800) {
+            *at++ = 0xC0 | c >> 6;
+            *at++ = 0x80 | (c & 0x3F);
+        } else if (c < 0x10000) {
+            *at++ = 0xE0 | c >> 12;
+            *at++ = 0x80 | (c >> 6 & 0x3F);
+            *at++ = 0x80 | (c & 0x3F);
+        } else {
+            *at++ = 0xF0 | c >> 18;
+            *at++ = 0x80 | (c >> 12 & 0x3F);
+            *at++ = 0x80 | (c >> 6 & 0x3F);
+            *at++ = 0x80 | (c & 0x3F);
+        }
+    }
+    *at = 0;
+    return path;
+}
+
+/* Moves (mv) or copies (cp -R) each file or folder of the double-null-ended pFrom into pTo
+   (SHFileOperationW: the strings are UTF-16). */
 int SHFileOperation(SHFILEOPSTRUCT *op)
 {
-    const char *from;
-    char *to = unix_path(op->pTo);
+    const uint16_t *from;
+    char *to = unix_path_utf16(op->pTo);
     int result = 0, status;
     if (op->wFunc != FO_MOVE && op->wFunc != FO_COPY)
         result = 1;
-    for (from = op->pFrom; result == 0 && *from; from += strlen(from) + 1) {
-        char *source = unix_path(from);
+    for (from = op->pFrom; result == 0 && *from;) {
+        char *source = unix_path_utf16(from);
         char *move[] = { "mv", "--", source, to, NULL }, *copy[] = { "cp", "-R", "--", source, to, NULL };
+        char **command = op->wFunc == FO_MOVE ? move : copy;
         pid_t pid;
-        if (posix_spawnp(&pid, move[0], NULL, NULL, op->wFunc == FO_MOVE ? move : copy, environ) != 0
+        if (posix_spawnp(&pid, command[0], NULL, NULL, command, environ) != 0
             || waitpid(pid, &status, 0) != pid || !WIFEXITED(status) || WEXITSTATUS(status) != 0)
             result = 1;
         free(source);
+        while (*from++)
+            ;
     }
     free(to);
     return result;
