@@ -26,7 +26,9 @@ namespace SOLTATOR.Example
             fileFolderListView3.FolderOrArchivePath = args.Length > 0 ? args[0] : Common.RootPath;
             fileFolderListView3.ItemActivate += delegate
             {
-                fileFolderListView3.FilePathWithArchiveFunctionValue = (FilePathWithArchiveFunction)fileFolderListView3.SelectedItems[0].Tag;
+                // Mono raises ItemActivate for a double-click on empty space too.
+                if (fileFolderListView3.SelectedItems.Count > 0)
+                    fileFolderListView3.FilePathWithArchiveFunctionValue = (FilePathWithArchiveFunction)fileFolderListView3.SelectedItems[0].Tag;
             };
             form.Controls.Add(fileFolderListView3);
             Application.Run(form);
