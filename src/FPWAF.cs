@@ -160,7 +160,7 @@ namespace SOLTATOR.FPWAF
             if (fpwafs == null)
                 return null;
             string prefix = libraryFolder == "" ? "" : libraryFolder.TrimEnd('\\') + "\\";
-            FilePathWithArchiveFunctions folders = new FilePathWithArchiveFunctions();
+            FilePathWithArchiveFunctions fpwafsInFolder = new FilePathWithArchiveFunctions();
             List<string> folderNames = new List<string>();
             List<FilePathWithArchiveFunction> files = new List<FilePathWithArchiveFunction>();
             foreach (FilePathWithArchiveFunction fpwaf in fpwafs)
@@ -178,12 +178,12 @@ namespace SOLTATOR.FPWAF
                     folder.FileName = folder.Path.Substring(prefix.Length);
                     folder.TTFACCFileType = TTFACCFileType.Folder;
                     folderNames.Add(folder.Path);
-                    folders.AppendFilePathWithArchiveFunction(folder);
+                    fpwafsInFolder.AppendFilePathWithArchiveFunction(folder);
                 }
             }
             foreach (FilePathWithArchiveFunction fpwaf in files)
-                folders.AppendFilePathWithArchiveFunction(fpwaf);
-            return folders;
+                fpwafsInFolder.AppendFilePathWithArchiveFunction(fpwaf);
+            return fpwafsInFolder;
         }
         /// <summary>
         /// 書庫の中のファイルをフォルダに書き出します。フォルダはその中のすべてのファイルと一緒に、同じ名前のフォルダへ書き出します。

@@ -67,7 +67,8 @@ namespace SOLTATOR.SusieControl
         }
         private static T GetFunction<T>(IntPtr module, string name)
         {
-            return Marshal.GetDelegateForFunctionPointer<T>(WindowsAPI.GetProcAddress(module, name));
+            IntPtr function = WindowsAPI.GetProcAddress(module, name);
+            return function == IntPtr.Zero ? default(T) : Marshal.GetDelegateForFunctionPointer<T>(function);
         }
         private void LoadPlugin(string spiPath)
         {
@@ -75,10 +76,9 @@ namespace SOLTATOR.SusieControl
             if (module == IntPtr.Zero)
                 return;
             // Only archive plug-ins ("00AM") are kept.
+            GetPluginInfoHandler getPluginInfo = GetFunction<GetPluginInfoHandler>(module, "GetPluginInfo");
             StringBuilder apiVersion = new StringBuilder(256);
-            if (WindowsAPI.GetProcAddress(module, "GetPluginInfo") == IntPtr.Zero
-                || GetFunction<GetPluginInfoHandler>(module, "GetPluginInfo")(0, apiVersion, apiVersion.Capacity) == 0
-                || apiVersion.ToString() != "00AM")
+            if (getPluginInfo == null || getPluginInfo(0, apiVersion, apiVersion.Capacity) == 0 || apiVersion.ToString() != "00AM")
             {
                 WindowsAPI.FreeLibrary(module);
                 return;
