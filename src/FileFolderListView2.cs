@@ -217,13 +217,12 @@ namespace SOLTATOR.CommonControl
 					try
 					{
 						FileInfo fileInfo=new FileInfo(filePathWithArchiveFunction.Path);
-						// FileSize is set only when the file exists, but WriteTime is always
-						// assigned from FileInfo.
+						// FileSize and WriteTime are set only when the file exists.
 						if(File.Exists(filePathWithArchiveFunction.Path))
 						{
 							filePathWithArchiveFunction.FileSize=fileInfo.Length;
+							filePathWithArchiveFunction.WriteTime=fileInfo.LastWriteTime;
 						}
-						filePathWithArchiveFunction.WriteTime=fileInfo.LastWriteTime;
 					}
 					catch
 					{
@@ -233,12 +232,12 @@ namespace SOLTATOR.CommonControl
 			else if(filePathWithArchiveFunction.LibraryPath!=null)
 			{
 				//CFF or CCF
-				if(filePathWithArchiveFunction.TTFACCFileType==TTFACCFileType.File)
+				if(filePathWithArchiveFunction.TTFACCFileType==TTFACCFileType.Folder)
 				{
 					LVITEM TmpLvItem=new LVITEM();
 					TmpLvItem.iItem=item.Index;
-					// Entries inside an archive have no real path, so a file entry takes the icon
-					// of the system folder.
+					// Entries inside an archive have no real path, so a folder entry takes the icon
+					// of the system folder and a file entry the icon of its extension.
 					SetupListViewNode1(ref TmpLvItem,Environment.GetFolderPath(System.Environment.SpecialFolder.System));
 				}
 				else

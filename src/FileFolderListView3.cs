@@ -71,8 +71,8 @@ namespace SOLTATOR.CommonControl
         }
         protected override void Dispose(bool disposing)
         {
-            // The watcher is disposed here, whether called from Dispose or from the finalizer.
-            if (fileSystemWatcher != null)
+            // The watcher is disposed only from Dispose; the finalizer leaves managed objects alone.
+            if (disposing && fileSystemWatcher != null)
                 fileSystemWatcher.Dispose();
             base.Dispose(disposing);
         }
@@ -313,7 +313,7 @@ namespace SOLTATOR.CommonControl
                         else
                             return;
                     }
-                    else if (dropedFolderPath.Substring(0, 2) == srcFilePaths[0].Substring(0, 2))
+                    else if (String.Compare(dropedFolderPath.Substring(0, 2), srcFilePaths[0].Substring(0, 2), true) == 0)
                         shfilopeflg = SHFileOperationFlag.FO_MOVE;
                     else
                         shfilopeflg = SHFileOperationFlag.FO_COPY;
@@ -693,8 +693,9 @@ namespace SOLTATOR.CommonControl
         private void ListView_AfterLabelEdit(object sender, LabelEditEventArgs e)
         {
             FileFolderListView3 ffl3 = sender as FileFolderListView3;
-            // An unchanged label is cancelled, so no rename call is made.
-            if (labelEditBeforeFilePath == e.Label)
+            // An unchanged label, or any label in the root view (drives, desktop), is cancelled, so
+            // no rename call is made.
+            if (labelEditBeforeFilePath == e.Label || ffl3.FilePathWithArchiveFunctionValue.Path == Common.RootPath)
             {
                 e.CancelEdit = true;
                 return;
@@ -725,7 +726,9 @@ namespace SOLTATOR.CommonControl
                 {
                     try
                     {
-                        WindowsAPI.MoveFile(sourceFile, destinationFile);
+                        // MoveFile returns 0 on failure; the label then reverts to its old text.
+                        if (WindowsAPI.MoveFile(sourceFile, destinationFile) == 0)
+                            e.CancelEdit = true;
                     }
                     catch
                     {

@@ -248,15 +248,21 @@ namespace SOLTATOR.CommonControl.Tests
                 Assert.Equal("B", File.ReadAllText(Path.Combine(folder, "b.txt")));
                 Assert.True(view.Rename("b.txt", null));
                 Assert.True(File.Exists(Path.Combine(folder, "b.txt")));
+
+                // The file is gone before the rename is confirmed, so the move fails and the label reverts.
+                File.Delete(Path.Combine(folder, "b.txt"));
+                Assert.True(view.Rename("b.txt", "f.txt"));
             }
         }
 
         [Fact]
-        public void Rename_IsRefusedInNetworkAndArchiveViews()
+        public void Rename_IsRefusedInRootNetworkAndArchiveViews()
         {
             string zip = MakeZip();
-            using (TestListView view = new TestListView(Common.MyNetwork))
+            using (TestListView view = new TestListView(Common.RootPath))
             {
+                Assert.True(view.Rename(Directory.GetLogicalDrives()[0], "other"));
+                view.FolderOrArchivePath = Common.MyNetwork;
                 Assert.True(view.Rename(Environment.MachineName, "other"));
                 view.FolderOrArchivePath = zip;
                 Assert.True(view.Rename("a.txt", "z.txt"));
