@@ -106,17 +106,17 @@ namespace SOLTATOR.CommonControl
 		}
 		protected System.Windows.Forms.ListViewItem GetListViewItemFromPath(string path)
 		{
-			FilePathWithArchiveFunction filePathWithArchiveType1;
+			FilePathWithArchiveFunction itemFilePathWithArchiveFunction;
 	
-			foreach(System.Windows.Forms.ListViewItem item1 in this.Items)
+			foreach(System.Windows.Forms.ListViewItem item in this.Items)
 			{
 				// Every item's Tag must be a FilePathWithArchiveFunction, or this cast throws.
-				filePathWithArchiveType1=(FilePathWithArchiveFunction)item1.Tag;
+				itemFilePathWithArchiveFunction=(FilePathWithArchiveFunction)item.Tag;
 				// Paths are compared ignoring case, so the first item whose path differs only in
 				// case is returned.
-				if(filePathWithArchiveType1.Path.ToLower()==path.ToLower())
+				if(itemFilePathWithArchiveFunction.Path.ToLower()==path.ToLower())
 				{
-					return item1;
+					return item;
 				}
 			}
 			return null;
@@ -124,9 +124,8 @@ namespace SOLTATOR.CommonControl
 		public void InitImageList(object o,EventArgs e)
 		{
 			SHFILEINFO shinfo=new SHFILEINFO();
-			IntPtr imageListPointer=IntPtr.Zero;
 
-			imageListPointer=WindowsAPI.SHGetFileInfo("",0,ref shinfo,Marshal.SizeOf(typeof(SHFILEINFO)),ShellFileInfoFlags.SHGFI_SMALLICON | ShellFileInfoFlags.SHGFI_SYSICONINDEX);
+			IntPtr imageListPointer=WindowsAPI.SHGetFileInfo("",0,ref shinfo,Marshal.SizeOf(typeof(SHFILEINFO)),ShellFileInfoFlags.SHGFI_SMALLICON | ShellFileInfoFlags.SHGFI_SYSICONINDEX);
 			// 4099 is sent with wParam 1 so the control draws item icons from the shell's small
 			// system image list; every iImage set later is an index into that list, so this must
 			// run before any icon is assigned.
@@ -134,11 +133,9 @@ namespace SOLTATOR.CommonControl
 		}
 		public void UpdateListView()
 		{
-			FilePathWithArchiveFunction path1;
-			foreach(System.Windows.Forms.ListViewItem itemTmp in this.Items)
+			foreach(System.Windows.Forms.ListViewItem item in this.Items)
 			{
-				path1=itemTmp.Tag as FilePathWithArchiveFunction;
-				this.UpdateListViewItem(itemTmp,path1);
+				this.UpdateListViewItem(item,item.Tag as FilePathWithArchiveFunction);
 			}
 		}
 		public System.Windows.Forms.ListViewItem InsertListViewItemFromFilePathWithArchiveFunction(FilePathWithArchiveFunction filePathWithArchiveFunction)
@@ -151,9 +148,9 @@ namespace SOLTATOR.CommonControl
 				// Each pattern is used as a regular expression, not a wildcard, and matched
 				// case-insensitively; the first match adds the item once and stops, so a name
 				// matching several patterns is never added twice.
-				foreach(CharSplitString item1 in displayExtensions)
+				foreach(CharSplitString displayExtension in displayExtensions)
 				{
-					if(System.Text.RegularExpressions.Regex.IsMatch(filePathWithArchiveFunction.FileName,item1.SplitString,System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+					if(System.Text.RegularExpressions.Regex.IsMatch(filePathWithArchiveFunction.FileName,displayExtension.SplitString,System.Text.RegularExpressions.RegexOptions.IgnoreCase))
 					{
 						// The item is added with empty text and the insert event is raised before
 						// the item is filled, so handlers of afterInsert see an item with no Tag
@@ -186,8 +183,7 @@ namespace SOLTATOR.CommonControl
 		}
 		protected void UpdateListViewItem(System.Windows.Forms.ListViewItem listViewItem)
 		{
-			FilePathWithArchiveFunction tmpCloneFilePathWithArchiveFunction=(FilePathWithArchiveFunction)listViewItem.Tag;
-			UpdateListViewItem(listViewItem,tmpCloneFilePathWithArchiveFunction);
+			UpdateListViewItem(listViewItem,(FilePathWithArchiveFunction)listViewItem.Tag);
 		}
 		protected void UpdateListViewItem(System.Windows.Forms.ListViewItem item,FilePathWithArchiveFunction filePathWithArchiveFunction)
 		{
@@ -198,17 +194,17 @@ namespace SOLTATOR.CommonControl
 			{
 				//ライブラリ以外
 				//暫定的なアイコンロード
-				if(filePathWithArchiveFunction.Path=="マイ ネットワーク")
+				if(filePathWithArchiveFunction.Path==Common.MyNetwork)
 				{
 					LVITEM TmpLvItem=new LVITEM();
 					TmpLvItem.iItem=item.Index;
-					SetupListViewNode3(ref TmpLvItem,ShellSpecialFolder.CSIDL_NETWORK);
+					SetupListViewItemIconFromSpecialFolder(ref TmpLvItem,ShellSpecialFolder.CSIDL_NETWORK);
 				}
 				else
 				{
 					LVITEM TmpLvItem=new LVITEM();
 					TmpLvItem.iItem=item.Index;
-					SetupListViewNode1(ref TmpLvItem,filePathWithArchiveFunction.Path);
+					SetupListViewItemIconFromPath(ref TmpLvItem,filePathWithArchiveFunction.Path);
 				}
 				// Size and write time are read only for paths not ending in a backslash and not
 				// typed as a folder; any IO failure is ignored and the old values are kept.
@@ -229,7 +225,7 @@ namespace SOLTATOR.CommonControl
 					}
 				}
 			}
-			else if(filePathWithArchiveFunction.LibraryPath!=null)
+			else
 			{
 				//CFF or CCF
 				if(filePathWithArchiveFunction.TTFACCFileType==TTFACCFileType.Folder)
@@ -238,13 +234,13 @@ namespace SOLTATOR.CommonControl
 					TmpLvItem.iItem=item.Index;
 					// Entries inside an archive have no real path, so a folder entry takes the icon
 					// of the system folder and a file entry the icon of its extension.
-					SetupListViewNode1(ref TmpLvItem,Environment.GetFolderPath(System.Environment.SpecialFolder.System));
+					SetupListViewItemIconFromPath(ref TmpLvItem,Environment.GetFolderPath(System.Environment.SpecialFolder.System));
 				}
 				else
 				{
 					LVITEM TmpLvItem=new LVITEM();
 					TmpLvItem.iItem=item.Index;
-					SetupListViewNode2(ref TmpLvItem,filePathWithArchiveFunction.Path);
+					SetupListViewItemIconFromExtension(ref TmpLvItem,filePathWithArchiveFunction.Path);
 				}
 			}
 			AfterItemUpdate(item,System.EventArgs.Empty);
@@ -253,8 +249,8 @@ namespace SOLTATOR.CommonControl
 		protected System.Windows.Forms.ListViewItem UpdateListViewItem(string oldPath,string newPath)
 		{
 			FilePathWithArchiveFunction tmpCloneFilePathWithArchiveFunction;
-			System.Windows.Forms.ListViewItem item1=this.GetListViewItemFromPath(oldPath);
-			if(item1==null)
+			System.Windows.Forms.ListViewItem item=this.GetListViewItemFromPath(oldPath);
+			if(item==null)
 			{
 				// When no item has the old path, a new entry is built from the new path and goes
 				// through the same filter as any insert, so it may not be added.
@@ -266,23 +262,21 @@ namespace SOLTATOR.CommonControl
 				{
 					tmpCloneFilePathWithArchiveFunction=FilePathControl.GetFilePathWithArchiveFunctionFromDirectoryPath(newPath);
 				}
-				System.Windows.Forms.ListViewItem tmpListViewItem2=InsertListViewItemFromFilePathWithArchiveFunction(tmpCloneFilePathWithArchiveFunction);
-
-				return tmpListViewItem2;
+				return InsertListViewItemFromFilePathWithArchiveFunction(tmpCloneFilePathWithArchiveFunction);
 			}
 			else
 			{
-				FilePathWithArchiveFunction oldFilePathWithArchiveType=item1.Tag as FilePathWithArchiveFunction;
+				FilePathWithArchiveFunction oldFilePathWithArchiveFunction=item.Tag as FilePathWithArchiveFunction;
 				// The stored entry is cloned before the path and name change, so the object
 				// formerly in Tag is left as it was.
-				tmpCloneFilePathWithArchiveFunction=(FilePathWithArchiveFunction)oldFilePathWithArchiveType.Clone();
+				tmpCloneFilePathWithArchiveFunction=(FilePathWithArchiveFunction)oldFilePathWithArchiveFunction.Clone();
 				tmpCloneFilePathWithArchiveFunction.Path=newPath;
 				tmpCloneFilePathWithArchiveFunction.FileName=Path.GetFileName(newPath);
-				this.UpdateListViewItem(item1,tmpCloneFilePathWithArchiveFunction);
-				return item1;
+				this.UpdateListViewItem(item,tmpCloneFilePathWithArchiveFunction);
+				return item;
 			}
 		}
-		protected void SetupListViewNode1(ref LVITEM lvItem,string filePath)
+		protected void SetupListViewItemIconFromPath(ref LVITEM lvItem,string filePath)
 		{
 			SHFILEINFO shFileInfo=new SHFILEINFO();
 
@@ -291,7 +285,7 @@ namespace SOLTATOR.CommonControl
 			lvItem.iImage=shFileInfo.iIcon;
 			WindowsAPI.SendMessage(this.Handle,ListViewMessages.LVM_SETITEM,0,ref lvItem);
 		}
-		protected void SetupListViewNode2(ref LVITEM lvItem,string filePath)
+		protected void SetupListViewItemIconFromExtension(ref LVITEM lvItem,string filePath)
 		{
 			SHFILEINFO shFileInfo=new SHFILEINFO();
 
@@ -302,7 +296,7 @@ namespace SOLTATOR.CommonControl
 			lvItem.iImage=shFileInfo.iIcon;
 			WindowsAPI.SendMessage(this.Handle,ListViewMessages.LVM_SETITEM,0,ref lvItem);
 		}
-		protected void SetupListViewNode3(ref LVITEM lvItem,ShellSpecialFolder shellSpecialFolder)
+		protected void SetupListViewItemIconFromSpecialFolder(ref LVITEM lvItem,ShellSpecialFolder shellSpecialFolder)
 		{
 			//とりあえずフォルダがマイネットワークだけにしか対応していない
 			SHFILEINFO shFileInfo=new SHFILEINFO();
