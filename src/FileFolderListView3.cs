@@ -47,7 +47,7 @@ namespace SOLTATOR.CommonControl
         public event EventHandler UpDatedListView;
 
         private bool visibleFolder;  //ListViewにフォルダが見えるかどうか
-        private SOLTATOR.FPWAF.FilePathWithArchiveFunction filePathWithArchiveFunction;
+        private FilePathWithArchiveFunction filePathWithArchiveFunction;
         private SusieCenterControl susieCenterControl;
         /// <summary>
         /// Public so that callers can reach the watcher; FilePathWithArchiveFunctionValue sets its
@@ -97,25 +97,25 @@ namespace SOLTATOR.CommonControl
         ContextMenu contextMenu=new ContextMenu();
         public void InitContextMenu()
         {
-            MenuItem menuItem1 = new MenuItem();
-            MenuItem menuItem2 = new MenuItem();
-            MenuItem menuItem3 = new MenuItem();
-            // Initialize menuItem1.
-            menuItem1.Index = 0;
-            menuItem1.Text = "移動";
-            menuItem1.Click += new System.EventHandler(this.menuItem1_Click);
+            MenuItem moveMenuItem = new MenuItem();
+            MenuItem copyMenuItem = new MenuItem();
+            MenuItem cancelMenuItem = new MenuItem();
+            // Initialize moveMenuItem.
+            moveMenuItem.Index = 0;
+            moveMenuItem.Text = "移動";
+            moveMenuItem.Click += new System.EventHandler(this.moveMenuItem_Click);
 
-            // Initialize menuItem2.
-            menuItem2.Index = 1;
-            menuItem2.Text = "コピー";
-            menuItem2.Click += new System.EventHandler(this.menuItem2_Click);
+            // Initialize copyMenuItem.
+            copyMenuItem.Index = 1;
+            copyMenuItem.Text = "コピー";
+            copyMenuItem.Click += new System.EventHandler(this.copyMenuItem_Click);
 
-            // Initialize menuItem3.
-            menuItem3.Index = 2;
-            menuItem3.Text = "キャンセル";
-            menuItem3.Click += new System.EventHandler(this.menuItem3_Click);
+            // Initialize cancelMenuItem.
+            cancelMenuItem.Index = 2;
+            cancelMenuItem.Text = "キャンセル";
+            cancelMenuItem.Click += new System.EventHandler(this.cancelMenuItem_Click);
             // Add the menu items to the context menu.
-            this.contextMenu.MenuItems.AddRange(new MenuItem[] { menuItem1, menuItem2, menuItem3 });
+            this.contextMenu.MenuItems.AddRange(new MenuItem[] { moveMenuItem, copyMenuItem, cancelMenuItem });
         }
         /// <summary>
         /// Set by the right-drag menu item handlers and read in ListViewDragDrop right after the
@@ -123,15 +123,15 @@ namespace SOLTATOR.CommonControl
         /// </summary>
         private Common.ContextMenuFileOperationFlag contextMenuFileOperationFlag;
         // Handle the Click event for menu items in the context menu.
-        private void menuItem1_Click(object sender, System.EventArgs e)
+        private void moveMenuItem_Click(object sender, System.EventArgs e)
         {
             contextMenuFileOperationFlag = Common.ContextMenuFileOperationFlag.MOVE;
         }
-        private void menuItem2_Click(object sender, System.EventArgs e)
+        private void copyMenuItem_Click(object sender, System.EventArgs e)
         {
             contextMenuFileOperationFlag = Common.ContextMenuFileOperationFlag.COPY;
         }
-        private void menuItem3_Click(object sender, System.EventArgs e)
+        private void cancelMenuItem_Click(object sender, System.EventArgs e)
         {
             contextMenuFileOperationFlag = Common.ContextMenuFileOperationFlag.CANCEL;
         }
@@ -253,12 +253,11 @@ namespace SOLTATOR.CommonControl
                 //普通のDropしたら
                 else if (e.Data.GetDataPresent(DataFormats.FileDrop))
                 {
-                    IDataObject IData = e.Data;
-                    string[] srcFilePaths = (string[])IData.GetData(DataFormats.FileDrop);
+                    string[] srcFilePaths = (string[])e.Data.GetData(DataFormats.FileDrop);
 
                     string dropedFolderPath;
                     Point p = ((ListView)sender).PointToClient(new Point(e.X, e.Y));
-                    SHFileOperationFlag shfilopeflg;
+                    SHFileOperationFlag shFileOperationFlag;
 
                     ListViewItem nowItem = ((ListView)sender).GetItemAt(p.X, p.Y);
                     //Dropしたところがルートだった時
@@ -299,7 +298,7 @@ namespace SOLTATOR.CommonControl
                         // CANCEL is preset so that closing the menu without picking an item counts
                         // as a cancel.
                         this.contextMenuFileOperationFlag = Common.ContextMenuFileOperationFlag.CANCEL;
-                        p = ((ListView)this).PointToClient(new Point(e.X, e.Y));
+                        p = this.PointToClient(new Point(e.X, e.Y));
                         contextMenu.Show(this, p);
                         // DoEvents lets the menu item's Click handler run, so the flag is set
                         // before it is read below.
@@ -307,19 +306,19 @@ namespace SOLTATOR.CommonControl
                         if (this.contextMenuFileOperationFlag == Common.ContextMenuFileOperationFlag.CANCEL)
                             return;
                         else if (this.contextMenuFileOperationFlag == Common.ContextMenuFileOperationFlag.COPY)
-                            shfilopeflg = SHFileOperationFlag.FO_COPY;
+                            shFileOperationFlag = SHFileOperationFlag.FO_COPY;
                         else if (this.contextMenuFileOperationFlag == Common.ContextMenuFileOperationFlag.MOVE)
-                            shfilopeflg = SHFileOperationFlag.FO_MOVE;
+                            shFileOperationFlag = SHFileOperationFlag.FO_MOVE;
                         else
                             return;
                     }
                     else if (String.Compare(dropedFolderPath.Substring(0, 2), srcFilePaths[0].Substring(0, 2), true) == 0)
-                        shfilopeflg = SHFileOperationFlag.FO_MOVE;
+                        shFileOperationFlag = SHFileOperationFlag.FO_MOVE;
                     else
-                        shfilopeflg = SHFileOperationFlag.FO_COPY;
+                        shFileOperationFlag = SHFileOperationFlag.FO_COPY;
 
                     //移動先にファイル・フォルダを作成
-                    StaticFunctions.SHFileOperation(this.Handle, srcFilePaths, dropedFolderPath, shfilopeflg);
+                    StaticFunctions.SHFileOperation(this.Handle, srcFilePaths, dropedFolderPath, shFileOperationFlag);
                 }
             }
         }
@@ -329,7 +328,7 @@ namespace SOLTATOR.CommonControl
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private new void ListViewItemDrag(object sender, ItemDragEventArgs e)
+        private void ListViewItemDrag(object sender, ItemDragEventArgs e)
         {   
             //OverrideListViewItemDragのイベントが登録されていたら
             if (OverrideListViewItemDrag != null)
@@ -344,21 +343,21 @@ namespace SOLTATOR.CommonControl
                     return;
                 if (FilePathWithArchiveFunctionValue.TTFACCFileType == TTFACCFileType.Network)
                     return;
-                FilePathWithArchiveFunctions draggedFilepathes;
+                FilePathWithArchiveFunctions draggedFilePaths;
                 FilePathWithArchiveFunction fPWAF;
                 // Entries inside an archive have no real file on disk, so they are dragged as a
                 // FilePathWithArchiveFunctions object and offered as copy only.
                 if ((FilePathWithArchiveFunctionValue.LibraryPath != null) || (FilePathWithArchiveFunctionValue.TTFACCFileType == TTFACCFileType.CanExtractArchiveFile))
                 {
-                    draggedFilepathes = new FilePathWithArchiveFunctions();
+                    draggedFilePaths = new FilePathWithArchiveFunctions();
                     foreach (ListViewItem item in this.SelectedItems)
                     {
                         fPWAF = item.Tag as FilePathWithArchiveFunction;
-                        draggedFilepathes.AppendFilePathWithArchiveFunction(fPWAF);
+                        draggedFilePaths.AppendFilePathWithArchiveFunction(fPWAF);
                     }
                     // Nothing is dragged when no item is selected.
-                    if (draggedFilepathes.Count != 0)
-                        this.DoDragDrop(draggedFilepathes, DragDropEffects.Copy);
+                    if (draggedFilePaths.Count != 0)
+                        this.DoDragDrop(draggedFilePaths, DragDropEffects.Copy);
                 }
                 else
                 {
@@ -480,27 +479,27 @@ namespace SOLTATOR.CommonControl
 
                 if (nowPath == null)
                     return;
-                ListViewItem lovi = null;
+                ListViewItem listViewItem = null;
                 //フォルダだったら
                 if (Directory.Exists(nowPath))
                 {
                     FilePathWithArchiveFunction fpwaf = FilePathControl.GetFilePathWithArchiveFunctionFromDirectoryPath(nowPath);
-                    lovi = InsertListViewItemFromFilePathWithArchiveFunction(fpwaf);
+                    listViewItem = InsertListViewItemFromFilePathWithArchiveFunction(fpwaf);
                 }
                 //フォルダではなくファイルだったら
                 else if (File.Exists(nowPath))
                 {
                     FilePathWithArchiveFunction fpwaf = FilePathControl.GetFilePathWithArchiveFunctionFromFilePath(nowPath);
-                    lovi = InsertListViewItemFromFilePathWithArchiveFunction(fpwaf);
+                    listViewItem = InsertListViewItemFromFilePathWithArchiveFunction(fpwaf);
                 }
-                if (lovi != null)
+                if (listViewItem != null)
                 {
                     // An Index of -1 means the item did not end up in the list, so it cannot be
                     // selected or scrolled to.
-                    if (lovi.Index == -1)
+                    if (listViewItem.Index == -1)
                         return;
-                    lovi.Selected = true;
-                    this.EnsureVisible(lovi.Index);
+                    listViewItem.Selected = true;
+                    this.EnsureVisible(listViewItem.Index);
                 }
             }
         }
@@ -520,9 +519,9 @@ namespace SOLTATOR.CommonControl
             {
                 string nowPath = e.FullPath;
                 // Only the deleted entry is removed; the rest of the list is left as it is.
-                ListViewItem lovi = GetListViewItemFromPath(nowPath);
-                if (lovi != null)
-                    this.Items.Remove(lovi);
+                ListViewItem listViewItem = GetListViewItemFromPath(nowPath);
+                if (listViewItem != null)
+                    this.Items.Remove(listViewItem);
             }
         }
         /// <summary>
@@ -598,8 +597,6 @@ namespace SOLTATOR.CommonControl
             get
             {
                 // Returns null until a location has been set.
-                if (filePathWithArchiveFunction == null)
-                    return null;
                 return filePathWithArchiveFunction;
             }
         }
@@ -711,7 +708,7 @@ namespace SOLTATOR.CommonControl
             {
                 destinationFile = ffl3.FilePathWithArchiveFunctionValue.Path + "\\" + e.Label;
             }
-            FilePathWithArchiveFunction fpwaf = (ffl3).Items[e.Item].Tag as FilePathWithArchiveFunction;
+            FilePathWithArchiveFunction fpwaf = ffl3.Items[e.Item].Tag as FilePathWithArchiveFunction;
             sourceFile = fpwaf.Path;
             // An existing file or folder with the new name blocks the rename, and the label
             // reverts to its old text.
@@ -738,8 +735,7 @@ namespace SOLTATOR.CommonControl
                 else if (fpwaf.TTFACCFileType == TTFACCFileType.Folder)
                 {
                     // MoveFile returns 0 on failure; the label then reverts to its old text.
-                    UInt32 a = WindowsAPI.MoveFile(sourceFile, destinationFile);
-                    if (a == 0)
+                    if (WindowsAPI.MoveFile(sourceFile, destinationFile) == 0)
                         e.CancelEdit = true;
                 }
                 else
@@ -763,21 +759,21 @@ namespace SOLTATOR.CommonControl
             // is read again each time, then filtered to that inner folder.
             if (this.filePathWithArchiveFunction.LibraryPath != null)  //アーカイブなら
             {
-                FilePathWithArchiveFunctions fpwaf_F = FilePathControl.GetFilePathWithArchiveFunctionsFromLibraryFile(susieCenterControl, filePathWithArchiveFunction.LibraryPath);
-                FilePathWithArchiveFunctions fpwaf_A;
+                FilePathWithArchiveFunctions fpwafsTop = FilePathControl.GetFilePathWithArchiveFunctionsFromLibraryFile(susieCenterControl, filePathWithArchiveFunction.LibraryPath);
+                FilePathWithArchiveFunctions fpwafs;
                 if (visibleFolder == true)
-                    fpwaf_A = FilePathControl.GetFilePathWithArchiveFunctions_FAF_FromLibraryFolder(fpwaf_F, filePathWithArchiveFunction.Path, FilePathControl.FileFolderEnum.ShowFolderAndKnown);
+                    fpwafs = FilePathControl.GetFilePathWithArchiveFunctions_FAF_FromLibraryFolder(fpwafsTop, filePathWithArchiveFunction.Path, FilePathControl.FileFolderEnum.ShowFolderAndKnown);
                 else
-                    fpwaf_A = FilePathControl.GetFilePathWithArchiveFunctions_FAF_FromLibraryFolder(fpwaf_F, filePathWithArchiveFunction.Path, FilePathControl.FileFolderEnum.ShowOnlyKnown);
+                    fpwafs = FilePathControl.GetFilePathWithArchiveFunctions_FAF_FromLibraryFolder(fpwafsTop, filePathWithArchiveFunction.Path, FilePathControl.FileFolderEnum.ShowOnlyKnown);
                 // A null result still raises the update notification, so listeners see the now
                 // empty list.
-                if (fpwaf_A == null)
+                if (fpwafs == null)
                 {
                     this.UpDatedListViewMethod(this, EventArgs.Empty);
                     this.EndUpdate();
                     return true;
                 }
-                foreach (FilePathWithArchiveFunction fpwaf in fpwaf_A)
+                foreach (FilePathWithArchiveFunction fpwaf in fpwafs)
                     this.InsertListViewItemFromFilePathWithArchiveFunction(fpwaf);
                 this.UpDatedListViewMethod(this, EventArgs.Empty);
                 this.EndUpdate();
