@@ -792,21 +792,21 @@ namespace SOLTATOR.CommonControl
 
                     this.InsertListViewItemFromFilePathWithArchiveFunction(fpwaf);
                 }
-                FilePathWithArchiveFunction fpwaf1 = new FilePathWithArchiveFunction();
-                fpwaf1.Path = System.Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                fpwaf1.FileName = Path.GetFileName(fpwaf1.Path);
-                fpwaf1.TTFACCFileType = TTFACCFileType.Folder;
-                fpwaf1.WriteTime = new DateTime();
-                this.InsertListViewItemFromFilePathWithArchiveFunction(fpwaf1);
+                FilePathWithArchiveFunction desktopFPWAF = new FilePathWithArchiveFunction();
+                desktopFPWAF.Path = System.Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                desktopFPWAF.FileName = Path.GetFileName(desktopFPWAF.Path);
+                desktopFPWAF.TTFACCFileType = TTFACCFileType.Folder;
+                desktopFPWAF.WriteTime = new DateTime();
+                this.InsertListViewItemFromFilePathWithArchiveFunction(desktopFPWAF);
 
-                FilePathWithArchiveFunction fpwaf2 = new FilePathWithArchiveFunction();
+                FilePathWithArchiveFunction myNetworkFPWAF = new FilePathWithArchiveFunction();
                 // The network entry uses its display name as its path; that value is what the
                 // CandoAll branch below and the rename and drag checks compare against.
-                fpwaf2.FileName = Common.MyNetwork;
-                fpwaf2.Path = Common.MyNetwork;
-                fpwaf2.TTFACCFileType = TTFACCFileType.CandoAll;
-                fpwaf2.WriteTime = new DateTime();
-                this.InsertListViewItemFromFilePathWithArchiveFunction(fpwaf2);
+                myNetworkFPWAF.FileName = Common.MyNetwork;
+                myNetworkFPWAF.Path = Common.MyNetwork;
+                myNetworkFPWAF.TTFACCFileType = TTFACCFileType.CandoAll;
+                myNetworkFPWAF.WriteTime = new DateTime();
+                this.InsertListViewItemFromFilePathWithArchiveFunction(myNetworkFPWAF);
             }
             //フォルダだったら
             else if (filePathWithArchiveFunction.TTFACCFileType == TTFACCFileType.Folder)
@@ -917,9 +917,9 @@ namespace SOLTATOR.CommonControl
             {
                 if (filePathWithArchiveFunction.Path == Common.MyNetwork)
                 {
-                    NetWorkPCs nwps = new NetWorkPCs();
-                    nwps.Create();
-                    foreach (string pcName in nwps)
+                    NetWorkPCs netWorkPCs = new NetWorkPCs();
+                    netWorkPCs.Create();
+                    foreach (string pcName in netWorkPCs)
                     {
                         FilePathWithArchiveFunction fpwaf = new FilePathWithArchiveFunction();
                         // Computer names are prefixed with "\\" so that each one forms a UNC path,
